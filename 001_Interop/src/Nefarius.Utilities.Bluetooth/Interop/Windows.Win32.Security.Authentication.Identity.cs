@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Diagnostics.Contracts;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+using static Windows.Win32.PInvoke;
+
+namespace Windows.Win32.Security;
+
+internal struct __LUID_AND_ATTRIBUTES_1
+{
+    private const int SpanLength = 1;
+
+    internal LUID_AND_ATTRIBUTES _0;
+
+    [UnscopedRef]
+    internal Span<LUID_AND_ATTRIBUTES> AsSpan() =>
+        MemoryMarshal.CreateSpan(ref this._0, SpanLength);
+
+    [UnscopedRef]
+    internal readonly ReadOnlySpan<LUID_AND_ATTRIBUTES> AsReadOnlySpan() =>
+        MemoryMarshal.CreateReadOnlySpan(in _0, SpanLength);
+
+    internal readonly int Length => SpanLength;
+
+    public static implicit operator __LUID_AND_ATTRIBUTES_1(ReadOnlySpan<LUID_AND_ATTRIBUTES> value)
+    {
+        __LUID_AND_ATTRIBUTES_1 @struct = default;
+        value.CopyTo(@struct.AsSpan());
+        int controlledLength = value.Length;
+        @struct.AsSpan().Slice(start: controlledLength, length: SpanLength - controlledLength).Clear();
+        return @struct;
+    }
+}
