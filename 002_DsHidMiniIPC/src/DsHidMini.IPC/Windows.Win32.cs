@@ -34,6 +34,20 @@ namespace Windows.Win32.System.SystemInformation
     }
 }
 
+namespace Windows.Win32.System.SystemInformation
+{
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.196+10ff614acb.RR")]
+    internal enum PROCESSOR_ARCHITECTURE : ushort
+    {
+        PROCESSOR_ARCHITECTURE_INTEL = 0,
+        PROCESSOR_ARCHITECTURE_ARM = 5,
+        PROCESSOR_ARCHITECTURE_IA64 = 6,
+        PROCESSOR_ARCHITECTURE_AMD64 = 9,
+        PROCESSOR_ARCHITECTURE_ARM64 = 12,
+        PROCESSOR_ARCHITECTURE_UNKNOWN = 65535,
+    }
+}
+
 namespace Windows.Win32.System.Memory
 {
     [global::System.Flags]

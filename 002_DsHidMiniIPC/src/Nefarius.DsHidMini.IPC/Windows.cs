@@ -103,6 +103,16 @@ namespace Windows.Win32.Foundation
 
 namespace Windows.Win32.Foundation
 {
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.196+10ff614acb.RR")]
+    internal struct LUID
+    {
+        internal uint LowPart;
+        internal int HighPart;
+    }
+}
+
+namespace Windows.Win32.Foundation
+{
     [global::System.Flags]
     internal enum DUPLICATE_HANDLE_OPTIONS : uint
     {
@@ -153,14 +163,6 @@ namespace Windows.Win32.System.Memory
         public static unsafe explicit operator Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS(nint value) => new Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS(value.ToPointer());
 
         public static unsafe explicit operator Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS(nuint value) => new Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS(value.ToPointer());
-    }
-}
-
-namespace Windows.Win32.System.Memory
-{
-    internal enum FILE_MAP : uint
-    {
-        FILE_MAP_WRITE = 0x00000002,
     }
 }
 

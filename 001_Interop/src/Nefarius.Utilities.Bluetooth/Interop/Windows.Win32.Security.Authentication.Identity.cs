@@ -9,6 +9,13 @@ using static Windows.Win32.PInvoke;
 
 namespace Windows.Win32.Security;
 
+internal struct LUID_AND_ATTRIBUTES
+{
+    internal global::Windows.Win32.Foundation.LUID Luid;
+
+    internal uint Attributes;
+}
+
 internal struct __LUID_AND_ATTRIBUTES_1
 {
     private const int SpanLength = 1;
