@@ -145,8 +145,7 @@ void GetSystemInfo(SYSTEM_INFO *lpSystemInfo)
     unsigned long lowest = lpSystemInfo->dwPageSize;
     FILE *minimum = fopen("/proc/sys/vm/mmap_min_addr", "r");
     if (minimum != NULL) {
-        if (fscanf(minimum, "%lu", &lowest) != 1)
-            lowest = lpSystemInfo->dwPageSize;
+        fscanf(minimum, "%lu", &lowest); /* leaves the page size when nothing is read */
         fclose(minimum);
     }
     lpSystemInfo->lpMinimumApplicationAddress = (void *)lowest;
