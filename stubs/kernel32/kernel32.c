@@ -1,5 +1,5 @@
 /* Stand-in for Windows' KERNEL32.dll on Linux (not the real library): the eight functions that
-   002_DsHidMiniIPC/src/Nefarius.DsHidMini.IPC/Windows.cs imports, done with Linux calls.
+   src/Nefarius.DsHidMini.IPC/Windows.cs imports, done with Linux calls.
    A handle is a file descriptor; GetCurrentProcess is the pseudo-handle -1; a process handle is a
    pidfd; a named file mapping is the POSIX shared memory object "/" + name (/dev/shm/NAME).
    A failure returns NULL or FALSE with errno set, which SetLastError = true reads as the last error. */
