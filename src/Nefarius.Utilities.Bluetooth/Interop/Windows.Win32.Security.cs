@@ -1,11 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.Contracts;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-
-using static Windows.Win32.PInvoke;
 
 namespace Windows.Win32.Security;
 
@@ -34,10 +29,10 @@ internal struct __LUID_AND_ATTRIBUTES_1
 
     public static implicit operator __LUID_AND_ATTRIBUTES_1(ReadOnlySpan<LUID_AND_ATTRIBUTES> value)
     {
-        __LUID_AND_ATTRIBUTES_1 @struct = default;
-        value.CopyTo(@struct.AsSpan());
-        int controlledLength = value.Length;
-        @struct.AsSpan().Slice(start: controlledLength, length: SpanLength - controlledLength).Clear();
-        return @struct;
+        __LUID_AND_ATTRIBUTES_1 result = default;
+        value.CopyTo(result.AsSpan());
+        int copiedLength = value.Length;
+        result.AsSpan().Slice(start: copiedLength, length: SpanLength - copiedLength).Clear();
+        return result;
     }
 }
