@@ -23,17 +23,17 @@ namespace Windows.Win32.Foundation
         }
 
         internal static Windows.Win32.Foundation.HANDLE Null => default;
-        internal unsafe bool IsNull => (nuint)(nint)this.Value == 0;
+        internal unsafe bool IsNull => this.Value == null;
 
         public static unsafe implicit operator void*(Windows.Win32.Foundation.HANDLE value) => value.Value;
 
         public static unsafe explicit operator Windows.Win32.Foundation.HANDLE(void* value) => new Windows.Win32.Foundation.HANDLE(value);
 
-        public static unsafe bool operator ==(Windows.Win32.Foundation.HANDLE left, Windows.Win32.Foundation.HANDLE right) => (nint)left.Value == (nint)right.Value;
+        public static unsafe bool operator ==(Windows.Win32.Foundation.HANDLE left, Windows.Win32.Foundation.HANDLE right) => left.Value == right.Value;
 
         public static bool operator !=(Windows.Win32.Foundation.HANDLE left, Windows.Win32.Foundation.HANDLE right) => !(left == right);
 
-        public unsafe bool Equals(Windows.Win32.Foundation.HANDLE other) => (nint)this.Value == (nint)other.Value;
+        public unsafe bool Equals(Windows.Win32.Foundation.HANDLE other) => this.Value == other.Value;
 
         public override bool Equals(object obj) => obj is Windows.Win32.Foundation.HANDLE && this.Equals((Windows.Win32.Foundation.HANDLE)obj);
 
@@ -62,7 +62,7 @@ namespace Windows.Win32.Foundation
 
         public static unsafe implicit operator Windows.Win32.Foundation.PCWSTR(char* value) => new Windows.Win32.Foundation.PCWSTR(value);
 
-        public unsafe bool Equals(Windows.Win32.Foundation.PCWSTR other) => (nint)this.Value == (nint)other.Value;
+        public unsafe bool Equals(Windows.Win32.Foundation.PCWSTR other) => this.Value == other.Value;
 
         public override bool Equals(object obj) => obj is Windows.Win32.Foundation.PCWSTR && this.Equals((Windows.Win32.Foundation.PCWSTR)obj);
 
@@ -140,17 +140,17 @@ namespace Windows.Win32.System.Memory
         }
 
         internal static Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS Null => default;
-        internal unsafe bool IsNull => (nuint)(nint)this.Value == 0;
+        internal unsafe bool IsNull => this.Value == null;
 
         public static unsafe implicit operator void*(Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS value) => value.Value;
 
         public static unsafe explicit operator Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS(void* value) => new Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS(value);
 
-        public static unsafe bool operator ==(Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS left, Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS right) => (nint)left.Value == (nint)right.Value;
+        public static unsafe bool operator ==(Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS left, Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS right) => left.Value == right.Value;
 
         public static bool operator !=(Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS left, Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS right) => !(left == right);
 
-        public unsafe bool Equals(Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS other) => (nint)this.Value == (nint)other.Value;
+        public unsafe bool Equals(Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS other) => this.Value == other.Value;
 
         public override bool Equals(object obj) => obj is Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS && this.Equals((Windows.Win32.System.Memory.MEMORY_MAPPED_VIEW_ADDRESS)obj);
 
@@ -240,7 +240,7 @@ namespace Windows.Win32
                 if (hSourceProcessHandle is not null)
                 {
                     hSourceProcessHandle.DangerousAddRef(ref hSourceProcessHandleAddRef);
-                    __hSourceProcessHandle = new global::Windows.Win32.Foundation.HANDLE((nint)hSourceProcessHandle.DangerousGetHandle());
+                    __hSourceProcessHandle = new global::Windows.Win32.Foundation.HANDLE(hSourceProcessHandle.DangerousGetHandle());
                 }
                 else
                 {
@@ -251,7 +251,7 @@ namespace Windows.Win32
                 if (hSourceHandle is not null)
                 {
                     hSourceHandle.DangerousAddRef(ref hSourceHandleAddRef);
-                    __hSourceHandle = new global::Windows.Win32.Foundation.HANDLE((nint)hSourceHandle.DangerousGetHandle());
+                    __hSourceHandle = new global::Windows.Win32.Foundation.HANDLE(hSourceHandle.DangerousGetHandle());
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace Windows.Win32
                 if (hTargetProcessHandle is not null)
                 {
                     hTargetProcessHandle.DangerousAddRef(ref hTargetProcessHandleAddRef);
-                    __hTargetProcessHandle = new global::Windows.Win32.Foundation.HANDLE((nint)hTargetProcessHandle.DangerousGetHandle());
+                    __hTargetProcessHandle = new global::Windows.Win32.Foundation.HANDLE(hTargetProcessHandle.DangerousGetHandle());
                 }
                 else
                 {
@@ -321,7 +321,7 @@ namespace Windows.Win32
                 if (hFileMappingObject is not null)
                 {
                     hFileMappingObject.DangerousAddRef(ref hFileMappingObjectAddRef);
-                    __hFileMappingObject = new global::Windows.Win32.Foundation.HANDLE((nint)hFileMappingObject.DangerousGetHandle());
+                    __hFileMappingObject = new global::Windows.Win32.Foundation.HANDLE(hFileMappingObject.DangerousGetHandle());
                 }
                 else
                 {
